@@ -87,7 +87,7 @@ public static class AwayCatchUp
 
     private static bool Eligible(MonoBehaviour m, ZNetView nv) =>
         Allowed && nv != null && nv.IsValid() && nv.IsOwner() && ZNet.instance != null &&
-        Machines.Get(m).Count > 0;
+        Machines.Get(m, false).Count > 0;
 
     /// <summary>
     /// Called from the update Prefix before the game moves the stamp: banks the

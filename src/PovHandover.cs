@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using UnityEngine;

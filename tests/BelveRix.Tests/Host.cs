@@ -1,0 +1,74 @@
+// Loads BelveRix once for the whole test process, as BepInEx does, and gives each test a clean
+// world: its own objects, the player back at the start, every setting at its default.
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using BelveRix;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public abstract class HostTest
+{
+    private static GameObject[] baseObjects;
+    protected static Plugin Plugin;
+    protected static Player Me;
+
+    protected HostTest()
+    {
+        if (Plugin == null)
+        {
+            ManualLogSource.Echo = false;
+            Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "belverix-tests-" + Guid.NewGuid().ToString("N"), "config");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            HostWorld.Start();
+            Me = HostWorld.SpawnPlayer("Tester", 1);
+            Plugin = (Plugin)Chainloader.LoadPlugin(typeof(Plugin));
+            PlayerLoop.Frame();
+            baseObjects = UnityEngine.Object.FindObjectsOfType<GameObject>();
+        }
+        foreach (var go in UnityEngine.Object.FindObjectsOfType<GameObject>().Except(baseObjects)) UnityEngine.Object.DestroyImmediate(go);
+        foreach (var kv in Plugin.Config) kv.Value.BoxedValue = kv.Value.DefaultValue;
+        Input.Reset();
+        ZInput.Reset();
+        InventoryGui.instance.Hide();
+        Menu.instance.Hide();
+        Me.transform.position = Vector3.zero;
+        Me.m_eye.rotation = Quaternion.identity;
+        Me.HideHandItems();
+        Me.GetInventory().GetAllItems().Clear();
+        Me.m_messages.Clear();
+        Me.SetCraftingStation(null);
+        RuneheimCore.RhServer.IsAdmin = true;
+        PlayerLoop.Frame();
+    }
+
+    protected static ItemDrop Wood => HostWorld.Item("Wood", "$item_wood");
+    protected static ItemDrop Stone => HostWorld.Item("Stone", "$item_stone");
+
+    protected static void Press(KeyCode key, params KeyCode[] held)
+    {
+        foreach (var k in held) Input.Press(k);
+        Input.Press(key);
+        PlayerLoop.Frame();
+        Input.Release(key);
+        foreach (var k in held) Input.Release(k);
+    }
+
+    protected static void Bind(ConfigEntry<KeyboardShortcut> entry, KeyCode key) => entry.Value = new KeyboardShortcut(key);
+    protected static string LastMessage => Me.m_messages.Count > 0 ? Me.m_messages[^1].text : null;
+    protected static int Count(Container c, ItemDrop item) => c.GetInventory().CountItems(item.m_itemData.m_shared.m_name);
+    protected static int Count(Inventory inv, ItemDrop item) => inv.CountItems(item.m_itemData.m_shared.m_name);
+
+    protected static Container ChestWith(Vector3 pos, ItemDrop item, int amount)
+    {
+        var c = HostWorld.Chest(pos);
+        if (amount > 0) c.GetInventory().AddItem(HostWorld.Stack(item, amount));
+        return c;
+    }
+}
