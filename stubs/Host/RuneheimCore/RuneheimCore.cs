@@ -62,6 +62,7 @@ namespace RuneheimCore
 
             // A row without a condition is always available.
             public bool Enabled => condition == null || condition();
+            public bool HasCondition => condition != null;
             public string Text => text?.Invoke();
             public string ValueText => format != null ? format((float)Entry.BoxedValue) : Entry?.GetSerializedValue();
         }
