@@ -51,6 +51,21 @@ public abstract class HostTest
     protected static ItemDrop Wood => HostWorld.Item("Wood", "$item_wood");
     protected static ItemDrop Stone => HostWorld.Item("Stone", "$item_stone");
 
+    protected static ItemDrop CopperOre => HostWorld.Item("CopperOre", "$item_copperore");
+    protected static ItemDrop Copper => HostWorld.Item("Copper", "$item_copper");
+    protected static ItemDrop Coal => HostWorld.Item("Coal", "$item_coal");
+
+    // A smelter turning copper ore into copper, burning coal, its output point beside it.
+    protected static Smelter NewSmelter(Vector3 pos, Action<Smelter> setup = null) =>
+        HostWorld.Spawn<Smelter>("smelter", pos, s =>
+        {
+            s.m_name = "$piece_smelter";
+            s.m_conversion.Add(new Smelter.ItemConversion { m_from = CopperOre, m_to = Copper });
+            s.m_fuelItem = Coal;
+            s.m_outputPoint = HostWorld.Point(s, new Vector3(1, 0, 0));
+            setup?.Invoke(s);
+        });
+
     protected static void Press(KeyCode key, params KeyCode[] held)
     {
         foreach (var k in held) Input.Press(k);
