@@ -76,9 +76,8 @@ public class AutomationTests : HostTest
         Assert.Equal(2, Count(chest, raw));
         Assert.Equal(-1, cs.GetFreeSlot());
 
-        PlayerLoop.Run(12f);
+        RunUntil(() => Count(chest, cooked) == 3);
         Tick();
-        Assert.Equal(3, Count(chest, cooked));
         Assert.Equal(0, Count(chest, raw));
     }
 

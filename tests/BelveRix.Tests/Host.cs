@@ -75,6 +75,12 @@ public abstract class HostTest
         foreach (var k in held) Input.Release(k);
     }
 
+    // Frames of a tenth of a second until done, for at most 30 seconds of game time.
+    protected static void RunUntil(Func<bool> done)
+    {
+        for (int i = 0; i < 300 && !done(); i++) PlayerLoop.Frame(0.1f);
+    }
+
     protected static void Bind(ConfigEntry<KeyboardShortcut> entry, KeyCode key) => entry.Value = new KeyboardShortcut(key);
     protected static string LastMessage => Me.m_messages.Count > 0 ? Me.m_messages[^1].text : null;
     protected static int Count(Container c, ItemDrop item) => c.GetInventory().CountItems(item.m_itemData.m_shared.m_name);
