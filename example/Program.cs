@@ -1,9 +1,10 @@
 // The start: the host's part only. Points the config folder somewhere, enters a world with a
-// local player, loads BelveRix through the Chainloader as BepInEx would, runs frames and prints
-// what was logged.
+// local player, loads BelveRix through the Chainloader as BepInEx would (after the optional
+// stand-in mods, with --with-mods), runs frames and prints what was logged.
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -20,6 +21,11 @@ static class Program
 
         HostWorld.Start();
         HostWorld.SpawnPlayer("Ragna");
+        // The optional mods, installed only when asked, before BelveRix first looks for them.
+        // Loaded by name, so without the flag neither assembly enters the process.
+        if (args.Contains("--with-mods"))
+            foreach (string mod in new[] { "PathOfValheiman", "RuneheimUI" })
+                Chainloader.Load(Assembly.Load(new AssemblyName(mod)));
         Chainloader.LoadPlugin(typeof(BelveRix.Plugin));
         PlayerLoop.Frames(60);
 
