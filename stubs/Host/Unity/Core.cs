@@ -46,6 +46,8 @@ namespace UnityEngine
             typeof(T) == typeof(GameObject) ? GameObject.all.Cast<T>().ToArray()
                 : GameObject.all.SelectMany(g => g.Components).OfType<T>().Where(c => !c.destroyed).ToArray();
 
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+
         internal static void FlushDestroyed()
         {
             var now = pending.ToList();
