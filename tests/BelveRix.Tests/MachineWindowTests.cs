@@ -61,7 +61,7 @@ public class MachineWindowTests : HostTest
     }
 
     [Fact]
-    public void EscapeAndWalkingOffClose()
+    public void EscapeWalkingOffAndDyingClose()
     {
         OpenOnSmelter();
         Press(KeyCode.Escape);
@@ -76,6 +76,17 @@ public class MachineWindowTests : HostTest
         Me.transform.position = new Vector3(0, 0, -5);
         PlayerLoop.Frame();
         Assert.False(MachineWindow.IsOpen);
+
+        var victim = HostWorld.SpawnPlayer("Victim", 3);
+        try
+        {
+            OpenOnSmelter();
+            Assert.True(MachineWindow.IsOpen);
+            victim.Damage(new HitData { m_damage = 1000f });
+            PlayerLoop.Frame();
+            Assert.False(MachineWindow.IsOpen);
+        }
+        finally { Player.m_localPlayer = Me; }
     }
 
     [Fact]

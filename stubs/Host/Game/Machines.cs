@@ -30,6 +30,17 @@ public abstract class Machine : MonoBehaviour, Hoverable
     protected static ItemDrop Drop(ItemDrop prefab, int amount, Transform at, Transform fallback) =>
         ItemDrop.DropItem(prefab.m_itemData, amount, (at ? at : fallback).position, Quaternion.identity);
 
+    // What a hive or tap has collected, up to max; extracting hands it all out.
+    protected int Level => Zdo.GetInt(ZDOVars.s_level);
+    protected void AddLevel(int i, int max) => Zdo.Set(ZDOVars.s_level, Mathf.Clamp(Level + i, 0, max));
+
+    protected void Extract(ItemDrop item, Transform at)
+    {
+        if (!Owned || Level <= 0 || !item) return;
+        Drop(item, Level, at, transform);
+        Zdo.Set(ZDOVars.s_level, 0);
+    }
+
     protected static ItemDrop Prefab(string name) => ObjectDB.instance?.GetItemPrefab(name)?.GetComponent<ItemDrop>();
 }
 
@@ -321,19 +332,13 @@ public class Beehive : Machine
         InvokeRepeating("UpdateBees", 1f, 1f);
     }
 
-    public int GetHoneyLevel() => Zdo.GetInt(ZDOVars.s_level);
-    private void IncreseLevel(int i) => Zdo.Set(ZDOVars.s_level, Mathf.Clamp(GetHoneyLevel() + i, 0, m_maxHoney));
+    public int GetHoneyLevel() => Level;
+    private void IncreseLevel(int i) => AddLevel(i, m_maxHoney);
     private bool CheckBiome() => m_goodBiome;
     // Bees need open air: no solid thing right on top of the hive.
     private bool HaveFreeSpace() => !Physics.CheckSphere(transform.position + Vector3.up * 1.5f, 0.5f, LayerMask.GetMask("piece", "static_solid"));
 
-    private void RPC_Extract(long caller)
-    {
-        int level = GetHoneyLevel();
-        if (!Owned || level <= 0 || !m_honeyItem) return;
-        Drop(m_honeyItem, level, m_spawnPoint, transform);
-        Zdo.Set(ZDOVars.s_level, 0);
-    }
+    private void RPC_Extract(long caller) => Extract(m_honeyItem, m_spawnPoint);
 
     private void UpdateBees()
     {
@@ -361,20 +366,14 @@ public class SapCollector : Machine
         InvokeRepeating("UpdateTick", 1f, 1f);
     }
 
-    public int GetLevel() => Zdo.GetInt(ZDOVars.s_level);
-    private void IncreseLevel(int i) => Zdo.Set(ZDOVars.s_level, Mathf.Clamp(GetLevel() + i, 0, m_maxLevel));
+    public int GetLevel() => Level;
+    private void IncreseLevel(int i) => AddLevel(i, m_maxLevel);
 
     // The root it taps is the one it was built on.
     private ResourceRoot FindRoot() =>
         Physics.OverlapSphere(transform.position, 1f).Select(c => c.GetComponentInParent<ResourceRoot>()).FirstOrDefault(r => r != null);
 
-    private void RPC_Extract(long caller)
-    {
-        int level = GetLevel();
-        if (!Owned || level <= 0 || !m_spawnItem) return;
-        Drop(m_spawnItem, level, m_spawnPoint, transform);
-        Zdo.Set(ZDOVars.s_level, 0);
-    }
+    private void RPC_Extract(long caller) => Extract(m_spawnItem, m_spawnPoint);
 
     private void UpdateTick()
     {
