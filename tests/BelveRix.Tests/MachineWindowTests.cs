@@ -77,7 +77,8 @@ public class MachineWindowTests : HostTest
         PlayerLoop.Frame();
         Assert.False(MachineWindow.IsOpen);
 
-        var victim = HostWorld.SpawnPlayer("Victim", 3);
+        var victim = HostWorld.SpawnPlayer("Victim", 3, local: false);
+        Player.m_localPlayer = victim;
         try
         {
             OpenOnSmelter();
