@@ -45,7 +45,8 @@ public abstract class HostTest
         Me.m_messages.Clear();
         Me.SetCraftingStation(null);
         RuneheimCore.RhServer.IsAdmin = true;
-        PlayerLoop.Frame();
+        // A second passes between tests, so nothing the plug-in caches for a moment carries over.
+        PlayerLoop.Run(1f);
     }
 
     protected static ItemDrop Wood => HostWorld.Item("Wood", "$item_wood");
