@@ -74,20 +74,12 @@ public static class HostWorld
     }
 
     // A built chest: a piece made by the given player, holding a container.
-    public static Container Chest(Vector3 position, long creator = 1, Action<Container> setup = null)
-    {
-        var go = new GameObject("piece_chest_wood");
-        go.SetActive(false);
-        go.layer = LayerMask.NameToLayer("piece");
-        go.transform.position = position;
-        go.AddComponent<ZNetView>();
-        go.AddComponent<SphereCollider>();
-        go.AddComponent<Piece>().SetCreator(creator);
-        var chest = go.AddComponent<Container>();
-        setup?.Invoke(chest);
-        go.SetActive(true);
-        return chest;
-    }
+    public static Container Chest(Vector3 position, long creator = 1, Action<Container> setup = null) =>
+        Spawn<Container>("piece_chest_wood", position, c =>
+        {
+            c.gameObject.AddComponent<Piece>().SetCreator(creator);
+            setup?.Invoke(c);
+        });
 
     // A child transform, as a machine's output or spawn point.
     public static Transform Point(Component owner, Vector3 local)
