@@ -22,7 +22,6 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         public bool m_upgraderResource;
 
         // The first level costs the base amount; each upgrade the per-level amount times its step.
@@ -42,7 +41,6 @@ public class PieceTable
 
 public class Recipe : Object
 {
-    public ItemDrop m_item;
     public int m_amount = 1;
     public CraftingStation m_craftingStation;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];

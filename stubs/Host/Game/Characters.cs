@@ -9,7 +9,6 @@ using UnityEngine;
 public class HitData
 {
     public float m_damage = 10f;
-    public Vector3 m_point;
     private Character m_attacker;
 
     public void SetAttacker(Character attacker) => m_attacker = attacker;
@@ -135,7 +134,6 @@ public class Player : Humanoid
     private float m_maxPlaceDistance = 5f;
     private GameObject m_hovering;
     private CraftingStation m_currentStation;
-    private bool m_spawned;
 
     public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID;
@@ -149,8 +147,8 @@ public class Player : Humanoid
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => m_messages.Add((type, msg));
 
-    // The game calls this once the player has spawned in the world.
-    public void OnSpawned() => m_spawned = true;
+    // The game calls this once the player has spawned in the world; nothing more happens here.
+    public void OnSpawned() { }
 
     // Input reaches the player only while no text box, console, menu or mod window holds it.
     internal static bool GuiFree() =>

@@ -192,8 +192,6 @@ public class TextInput : MonoBehaviour
         m_visible = true;
     }
 
-    public string CurrentText() => m_queuedSign?.GetText();
-
     public void Enter(string text)
     {
         if (!m_visible) return;

@@ -58,7 +58,6 @@ public static class ZDOVars
     public static readonly int s_product = "product".GetStableHashCode();
     public static readonly int s_queued = "queued".GetStableHashCode();
     public static readonly int s_processed = "processed".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
 }
 
 public static class ZDOMan
@@ -75,7 +74,6 @@ public class ZDO
     private long owner = ZDOMan.SessionID;
     public ZDOID m_uid = ZDOMan.NewID();
 
-    public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
     public bool IsOwner() => owner == ZDOMan.SessionID;
 
@@ -90,7 +88,6 @@ public class ZDO
     public float GetFloat(string key, float defaultValue = 0f) => Get(key.GetStableHashCode(), defaultValue);
     public long GetLong(int key, long defaultValue = 0L) => Get(key, defaultValue);
     public long GetLong(string key, long defaultValue = 0L) => Get(key.GetStableHashCode(), defaultValue);
-    public bool GetBool(int key, bool defaultValue = false) => Get(key, defaultValue);
 
     public void Set(int key, string value) => values[key] = value;
     public void Set(int key, int value) => values[key] = value;
@@ -220,16 +217,11 @@ public class Localization
         { "item_copper", "Copper" }, { "item_honey", "Honey" },
     };
 
-    public void AddWord(string key, string text) => words[key] = text;
-
     public string Localize(string text) =>
         text == null ? "" : Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => words.TryGetValue(m.Groups[1].Value, out string w) ? w : m.Value);
 }
 
 namespace Splatform
 {
-    public struct PlatformUserID
-    {
-        public string m_userID;
-    }
+    public struct PlatformUserID { }
 }

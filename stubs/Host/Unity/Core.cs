@@ -205,8 +205,6 @@ namespace UnityEngine
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             invokes.Add((methodName, Time.time + time, repeatRate));
 
-        public void CancelInvoke() => invokes.Clear();
-
         // Runs the repeating invokes that are due, as Unity's loop does after Update.
         internal void RunInvokes()
         {
@@ -244,8 +242,6 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Transform root => parent == null ? this : parent.root;
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -280,8 +276,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(localScale, v);
-        public Vector3 TransformDirection(Vector3 v) => rotation * v;
-        public Vector3 TransformPoint(Vector3 v) => position + TransformVector(v);
         public System.Collections.IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 
@@ -297,7 +291,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float unscaledDeltaTime { get; internal set; } = 0.02f;
-        public static float fixedDeltaTime = 0.02f;
         public static int frameCount { get; internal set; }
     }
 

@@ -36,7 +36,6 @@ namespace UnityEngine
 
         // Rows run bottom up.
         public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public Color[] GetPixels() => (Color[])pixels.Clone();
 
         // The pixels stay here for the host to read; a texture made unreadable takes no more writes.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
