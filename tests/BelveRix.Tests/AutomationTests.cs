@@ -37,10 +37,8 @@ public class AutomationTests : HostTest
     [Fact]
     public void FermenterIsFilledAndTapped()
     {
-        var mead = HostWorld.Item("MeadTasty", "$item_mead", 10);
-        var baseItem = HostWorld.Item("MeadBaseTasty", "$item_meadbase", 10);
-        var f = HostWorld.Spawn<Fermenter>("fermenter", new Vector3(3, 0, 0), x =>
-            x.m_conversion.Add(new Fermenter.ItemConversion { m_from = baseItem, m_to = mead, m_producedItems = 6 }));
+        var (mead, baseItem) = (Mead, MeadBase);
+        var f = NewFermenter(new Vector3(3, 0, 0));
         var chest = ChestWith(new Vector3(0, 0, 3), baseItem, 2);
         Machines.Set(f, true, "MeadBaseTasty", true);
         Machines.Set(f, false, "MeadTasty", true);

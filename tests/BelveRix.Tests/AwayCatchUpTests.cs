@@ -85,13 +85,8 @@ public class AwayCatchUpTests : HostTest
     [Fact]
     public void FermenterFinishesWholeBatches()
     {
-        var mead = HostWorld.Item("MeadTasty", "$item_mead", 50);
-        var baseItem = HostWorld.Item("MeadBaseTasty", "$item_meadbase", 10);
-        var f = HostWorld.Spawn<Fermenter>("fermenter", new Vector3(3, 0, 0), x =>
-        {
-            x.m_fermentationDuration = 100f;
-            x.m_conversion.Add(new Fermenter.ItemConversion { m_from = baseItem, m_to = mead, m_producedItems = 6 });
-        });
+        var (mead, baseItem) = (Mead, MeadBase);
+        var f = NewFermenter(new Vector3(3, 0, 0), 100f);
         var chest = ChestWith(new Vector3(0, 0, 3), baseItem, 6);
         Ticks(f, "MeadBaseTasty", "MeadTasty");
         PlayerLoop.Run(12f);

@@ -67,6 +67,17 @@ public abstract class HostTest
             setup?.Invoke(s);
         });
 
+    protected static ItemDrop Mead => HostWorld.Item("MeadTasty", "$item_mead");
+    protected static ItemDrop MeadBase => HostWorld.Item("MeadBaseTasty", "$item_meadbase", 10);
+
+    // A fermenter turning mead base into six meads.
+    protected static Fermenter NewFermenter(Vector3 pos, float duration = 2400f) =>
+        HostWorld.Spawn<Fermenter>("fermenter", pos, x =>
+        {
+            x.m_fermentationDuration = duration;
+            x.m_conversion.Add(new Fermenter.ItemConversion { m_from = MeadBase, m_to = Mead, m_producedItems = 6 });
+        });
+
     protected static void Press(KeyCode key, params KeyCode[] held)
     {
         foreach (var k in held) Input.Press(k);
