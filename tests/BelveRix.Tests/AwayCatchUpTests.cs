@@ -44,7 +44,7 @@ public class AwayCatchUpTests : HostTest
     {
         var s = NewSmelter(new Vector3(4, 0, 0), x => { x.m_maxFuel = 0; x.m_secPerProduct = 5f; });
         ChestWith(new Vector3(4, 0, 3), CopperOre, 490);
-        var bars = HostWorld.Chest(new Vector3(4, 0, 6));
+        HostWorld.Chest(new Vector3(4, 0, 6));
         Ticks(s, "CopperOre", "Copper");
         PlayerLoop.Run(1.1f);
         ZNet.instance.SkipTime(50);
