@@ -262,7 +262,7 @@ namespace BelveRix
         {
             // Without a player or map, the list is forgotten so the next character or world loads
             // afresh.
-            if (Player.m_localPlayer == null || Minimap.instance == null) { if (loadedFor != null) { marks.Clear(); loadedFor = null; } return; }
+            if (Player.m_localPlayer == null || Minimap.instance == null) { if (loadedFor != null) { ClearPins(); marks.Clear(); loadedFor = null; } return; }
             // World checks run at most once a second.
             if (Time.time < next) return;
             next = Time.time + 1f;

@@ -95,6 +95,27 @@ public class DiscoveryTests : HostTest
         Assert.Single(Pins);
     }
 
+    // After a death and respawn the list loads afresh: each mark keeps one pin, the switch takes all.
+    [Fact]
+    public void RespawnKeepsOnePinEachMark()
+    {
+        Hit(Rock("rock4_copper", new Vector3(10, 0, 5)), Me);
+        Hit(Rock("rock3_silver", new Vector3(14, 0, 5)), Me);
+        PlayerLoop.Run(1.1f);
+        try
+        {
+            Player.m_localPlayer = null;
+            PlayerLoop.Run(2f);
+            HostWorld.SpawnPlayer("Tester", 1);
+            PlayerLoop.Run(1.1f);
+            Assert.Equal(2, Pins.Count);
+            Discoveries.ShowOnMap.Value = false;
+            PlayerLoop.Run(1.1f);
+            Assert.Empty(Pins);
+        }
+        finally { Player.m_localPlayer = Me; }
+    }
+
     [Fact]
     public void MinedOutDepositsAreForgotten()
     {
