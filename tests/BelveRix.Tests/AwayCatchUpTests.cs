@@ -39,6 +39,23 @@ public class AwayCatchUpTests : HostTest
         Assert.True(Logged("Away catch-up: Smelter made 240 while you were away."));
     }
 
+    // A product that is not ticked is left to the smelter, which hands it out at its output point.
+    [Fact]
+    public void UntickedProductsComeOutOfTheSmelter()
+    {
+        var s = NewSmelter(new Vector3(4, 0, 0), x => { x.m_maxFuel = 0; x.m_spawnStack = true; });
+        ChestWith(new Vector3(4, 0, 3), CopperOre, 3);
+        Ticks(s, "CopperOre", "Tin");
+        PlayerLoop.Run(2.1f);
+        Assert.Equal(3, s.GetQueueSize());
+        ZNet.instance.SkipTime(600);
+        PlayerLoop.Run(12f);
+        var drops = Object.FindObjectsOfType<ItemDrop>().Where(d => d.transform.position == s.m_outputPoint.position).ToList();
+        Assert.Equal(new[] { "Copper(Clone)" }, drops.Select(d => d.name).Distinct());
+        Assert.Equal(3, drops.Sum(d => d.m_itemData.m_stack));
+        Assert.True(Logged("Away catch-up: Smelter made 3 while you were away."));
+    }
+
     [Fact]
     public void ShortGapsCapAndPerTickLimitApply()
     {

@@ -85,7 +85,15 @@ public class Smelter : Machine
     private string GetQueuedOre() => List(ZDOVars.s_queued).FirstOrDefault() ?? "";
     private void RemoveOneOre() { var q = List(ZDOVars.s_queued); if (q.Count > 0) { q.RemoveAt(0); SetList(ZDOVars.s_queued, q); } }
     public int GetProcessedQueueSize() => List(ZDOVars.s_processed).Count;
-    private void QueueProcessed(string name) { var q = List(ZDOVars.s_processed); q.Add(name); SetList(ZDOVars.s_processed, q); }
+    // Takes a smelted ore's name: its product is kept for RPC_EmptyProcessed, or handed out at once
+    // by a smelter that doesn't spawn stacks.
+    private void QueueProcessed(string ore)
+    {
+        var conv = GetConversion(ore);
+        if (conv == null || !conv.m_to) return;
+        if (!m_spawnStack) { Drop(conv.m_to, 1, m_outputPoint, transform); return; }
+        var q = List(ZDOVars.s_processed); q.Add(conv.m_to.name); SetList(ZDOVars.s_processed, q);
+    }
     public float GetFuel() => Zdo.GetFloat(ZDOVars.s_fuel);
     private void SetFuel(float fuel) => Zdo.Set(ZDOVars.s_fuel, fuel);
     private float GetBakeTimer() => Zdo.GetFloat(ZDOVars.s_bakeTimer);
@@ -123,13 +131,11 @@ public class Smelter : Machine
         float t = GetBakeTimer() + (float)dt * power;
         while (GetQueueSize() > 0 && t >= m_secPerProduct && (m_maxFuel <= 0 || GetFuel() >= m_fuelPerProduct))
         {
-            var conv = GetConversion(GetQueuedOre());
+            string ore = GetQueuedOre();
             RemoveOneOre();
             if (m_maxFuel > 0) SetFuel(GetFuel() - m_fuelPerProduct);
             t -= m_secPerProduct;
-            if (conv == null || !conv.m_to) continue;
-            if (m_spawnStack) QueueProcessed(conv.m_to.name);
-            else Drop(conv.m_to, 1, m_outputPoint, transform);
+            QueueProcessed(ore);
         }
         SetBakeTimer(GetQueueSize() > 0 ? t : 0f);
     }
