@@ -106,7 +106,8 @@ public class DiscoveryTests : HostTest
         {
             Player.m_localPlayer = null;
             PlayerLoop.Run(2f);
-            HostWorld.SpawnPlayer("Tester", 1);
+            // Not through OnSpawned: that spawn's once-a-session log belongs to the portal ores test.
+            Player.m_localPlayer = HostWorld.SpawnPlayer("Tester", 1, local: false);
             PlayerLoop.Run(1.1f);
             Assert.Equal(2, Pins.Count);
             Discoveries.ShowOnMap.Value = false;
