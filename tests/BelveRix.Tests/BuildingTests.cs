@@ -9,6 +9,7 @@ public class BuildingTests : HostTest
 {
     static readonly MethodInfo GhostUpdate = AccessTools.Method(typeof(Player), "UpdatePlacementGhost");
     static readonly AccessTools.FieldRef<Player, float> Reach = AccessTools.FieldRefAccess<Player, float>("m_maxPlaceDistance");
+    static readonly AccessTools.FieldRef<Player, Piece> Hovered = AccessTools.FieldRefAccess<Player, Piece>("m_hoveringPiece");
     static Transform Cam => GameCamera.instance.transform;
 
     // A hammer offering one piece, in the player's hand, and the ground ahead to aim at.
@@ -130,7 +131,7 @@ public class BuildingTests : HostTest
     [Fact]
     public void FreecamWidensReachAndKeepsHotbarAndPlacement()
     {
-        Hammer(Me, "wood_beam", 0f);
+        var table = Hammer(Me, "wood_beam", 0f).m_shared.m_buildPieces;
         var bench = HostWorld.Spawn<CraftingStation>("piece_workbench", new Vector3(0, 0, 5));
         var sword = HostWorld.Stack(HostWorld.Item("SwordIron", "$item_sword_iron", 1, ItemDrop.ItemType.OneHandedWeapon), 1);
         Me.GetInventory().AddItem(sword, new Vector2i(1, 0));
@@ -140,13 +141,32 @@ public class BuildingTests : HostTest
         PlayerLoop.Run(1.5f);
         Input.Reset();
         Press(KeyCode.Mouse0);
-        Assert.Contains(Object.FindObjectsOfType<Piece>(), p => p.name == "wood_beam(Clone)");
+        var beam = Object.FindObjectsOfType<Piece>().Single(p => p.name == "wood_beam(Clone)");
         Assert.Equal(5f, Reach(Me));
+
+        // The beam beyond walking reach is hovered and copied while flying, and not once landed.
+        int Copied()
+        {
+            table.m_selected = 1;
+            ZInput.PressJoy("Copy");
+            PlayerLoop.Frames(2);
+            ZInput.ReleaseJoy("Copy");
+            return table.m_selected;
+        }
+        table.m_pieces.Add(HostWorld.Spawn<Piece>("wood_pole", new Vector3(0, -100, 0), radius: 0f).gameObject);
+        Assert.True(Vector3.Distance(Cam.position, beam.transform.position) > 5f);
+        Assert.Equal(0, Copied());
+        Assert.Equal(beam, Hovered(Me));
 
         Press(KeyCode.Alpha2);
         PlayerLoop.Frame();
         Assert.True(Me.IsItemEquiped(sword));
         Assert.False(BuildCam.Active);
+        Press(KeyCode.Alpha1);
+        Me.transform.position = new Vector3(0, 0, -10);
+        PlayerLoop.Frame();
+        Assert.Equal(1, Copied());
+        Assert.Null(Hovered(Me));
     }
 
     // J19: a puff rises through a listed structure and collects under any other.

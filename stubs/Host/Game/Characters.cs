@@ -133,6 +133,7 @@ public class Player : Humanoid
     private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     private float m_maxPlaceDistance = 5f;
     private GameObject m_hovering;
+    private Piece m_hoveringPiece;
     private CraftingStation m_currentStation;
 
     public override bool IsPlayer() => true;
@@ -239,9 +240,11 @@ public class Player : Humanoid
             return;
         }
         UpdatePlacementGhost(false);
+        UpdateWearNTearHover();
         if (!takeInput) return;
         if (ZInput.GetButtonDown("Attack")) PlacePiece();
         else if (ZInput.GetButtonDown("Remove")) RemovePiece();
+        else if (ZInput.GetButtonDown("Copy")) CopyPiece();
     }
 
     private Piece Selected() => RightItem?.m_shared.m_buildPieces?.GetSelectedPiece();
@@ -304,6 +307,24 @@ public class Player : Humanoid
         placed.m_spaceRequirement = selected.m_spaceRequirement;
         placed.SetCreator(m_playerID);
         go.SetActive(true);
+        return true;
+    }
+
+    // The built piece under the crosshair, as far as the player can place.
+    private void UpdateWearNTearHover()
+    {
+        PieceRayTest(out Vector3 _, out m_hoveringPiece);
+    }
+
+    // Chooses the hovered piece in the build tool, when its piece table offers it.
+    private bool CopyPiece()
+    {
+        PieceTable table = RightItem?.m_shared.m_buildPieces;
+        if (m_hoveringPiece == null || table == null) return false;
+        string name = Utils.GetPrefabName(m_hoveringPiece.gameObject);
+        int index = table.m_pieces.FindIndex(p => p != null && p.name == name);
+        if (index < 0) return false;
+        table.m_selected = index;
         return true;
     }
 
