@@ -424,6 +424,8 @@ public static class AwayCatchUp
             var placed = Put(conv.m_to.name, conv.m_producedItems, pos, range, linksOut);
             if (placed < conv.m_producedItems)
             {
+                // The batch stays in the fermenter, so the part that fit is taken back out.
+                Chests.Take(Shared(conv.m_to), placed, pos, range, linksOut);
                 break;
             }
 

@@ -113,6 +113,16 @@ public class AwayCatchUpTests : HostTest
         Assert.Equal(2, Count(chest, baseItem));
         double ran = (ZNet.instance.GetTime().Ticks - Zdo(f).GetLong(ZDOVars.s_startTime)) / 1e7;
         Assert.InRange(ran, 50, 52.5);
+
+        // Room for only four meads: the catch-up places none, and the tap's one batch is all.
+        var inv = chest.GetInventory();
+        inv.GetAllItems().Clear();
+        for (int i = 0; i < 9; i++) inv.AddItem(HostWorld.Stack(Stone, 50));
+        inv.AddItem(HostWorld.Stack(mead, 46));
+        Zdo(f).Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks - 3500000000L);
+        PlayerLoop.Run(2.1f);
+        var ground = Object.FindObjectsOfType<ItemDrop>().Where(d => d.name == "MeadTasty(Clone)").Sum(d => d.m_itemData.m_stack);
+        Assert.Equal(52, Count(chest, mead) + ground);
     }
 
     [Fact]
