@@ -16,11 +16,11 @@ namespace BelveRix
         internal static readonly List<MonoBehaviour> All = new List<MonoBehaviour>();
         static void Track(MonoBehaviour m) { try { if (m != null) All.Add(m); } catch (Exception e) { RhSafe.Swallowed(e); } }
 
-        [HarmonyPatch(typeof(Smelter), "Awake")] static class A1 { static void Postfix(Smelter __instance) => Track(__instance); }
-        [HarmonyPatch(typeof(Fermenter), "Awake")] static class A2 { static void Postfix(Fermenter __instance) => Track(__instance); }
-        [HarmonyPatch(typeof(CookingStation), "Awake")] static class A3 { static void Postfix(CookingStation __instance) => Track(__instance); }
-        [HarmonyPatch(typeof(Beehive), "Awake")] static class A4 { static void Postfix(Beehive __instance) => Track(__instance); }
-        [HarmonyPatch(typeof(SapCollector), "Awake")] static class A5 { static void Postfix(SapCollector __instance) => Track(__instance); }
+        [HarmonyPatch(typeof(Smelter), "Awake")] static class SmelterAwake { static void Postfix(Smelter __instance) => Track(__instance); }
+        [HarmonyPatch(typeof(Fermenter), "Awake")] static class FermenterAwake { static void Postfix(Fermenter __instance) => Track(__instance); }
+        [HarmonyPatch(typeof(CookingStation), "Awake")] static class CookingStationAwake { static void Postfix(CookingStation __instance) => Track(__instance); }
+        [HarmonyPatch(typeof(Beehive), "Awake")] static class BeehiveAwake { static void Postfix(Beehive __instance) => Track(__instance); }
+        [HarmonyPatch(typeof(SapCollector), "Awake")] static class SapCollectorAwake { static void Postfix(SapCollector __instance) => Track(__instance); }
 
         public static MonoBehaviour Find(GameObject go)
         {
@@ -279,7 +279,6 @@ namespace BelveRix
             Collect(spot ? spot.position : pos, outs, pos, range, links);
         }
 
-        static string hint;
         [HarmonyPatch(typeof(Hud), "UpdateCrosshair")]
         static class HoverHint
         {
@@ -290,7 +289,7 @@ namespace BelveRix
                     if (!Qol.AutomationOn || player == null || __instance.m_hoverName == null) return;
                     string s = __instance.m_hoverName.text;
                     if (string.IsNullOrEmpty(s) || Machines.Find(player.GetHoverObject()) == null) return;
-                    hint = Localization.instance.Localize("\n[<color=yellow><b>" + Pad.AltUseKeys + "</b></color>] Management window");
+                    string hint = Localization.instance.Localize("\n[<color=yellow><b>" + Pad.AltUseKeys + "</b></color>] Management window");
                     // The suffix is appended only once, in case the hover text has not been
                     // rebuilt since the last frame.
                     if (!s.EndsWith(hint)) __instance.m_hoverName.text = s + hint;
@@ -340,7 +339,7 @@ namespace BelveRix
             var chests = Chests.Nearby(pos, range, links);
             foreach (var d in drops)
             {
-                var nv = DView.Invoke(d);
+                var nv = DView(d);
                 if (nv == null || !nv.IsValid()) continue;
                 foreach (var cont in chests)
                 {
