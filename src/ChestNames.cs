@@ -91,13 +91,11 @@ namespace BelveRix
                         int paren = head.IndexOf(" (", System.StringComparison.Ordinal);
                         __result = custom + (paren >= 0 ? head.Substring(paren) : "") + tail;
                     }
-                    hint = Localization.instance.Localize("\n[<color=yellow><b>" + Pad.AltUseKeys + "</b></color>] Rename");
-                    __result = __result + hint;
+                    __result += Localization.instance.Localize("\n[<color=yellow><b>" + Pad.AltUseKeys + "</b></color>] Rename");
                 }
                 catch (System.Exception e) { RhSafe.Swallowed(e); }
             }
         }
-        private static string hint;
 
         [HarmonyPatch(typeof(InventoryGui), "UpdateContainer")]
         private static class Title

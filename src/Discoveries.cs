@@ -333,10 +333,9 @@ namespace BelveRix
                 // keeps the mark. A different ore nearby does not.
                 foreach (Collider c in Physics.OverlapSphere(m.Pos, 12f))
                 {
-                    Component cm = c;
-                    MineRock5 r5 = cm.GetComponentInParent<MineRock5>();
-                    MineRock r = cm.GetComponentInParent<MineRock>();
-                    Destructible dd = cm.GetComponentInParent<Destructible>();
+                    MineRock5 r5 = c.GetComponentInParent<MineRock5>();
+                    MineRock r = c.GetComponentInParent<MineRock>();
+                    Destructible dd = c.GetComponentInParent<Destructible>();
                     // When one object has several of these components, MineRock5 is preferred,
                     // then MineRock, then Destructible.
                     GameObject go = r5 != null ? r5.gameObject : r != null ? r.gameObject : dd != null ? dd.gameObject : null;

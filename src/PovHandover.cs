@@ -46,12 +46,10 @@ namespace BelveRix
             // Whichever side changes, the other follows.
             foreach (var (entry, key) in pairs)
             {
-                var e = entry;
-                string k = key;
                 // Our change is written to Runeheim UI's entry. That fires its own change event,
                 // and the handler in SyncOnce finds the values already equal, so the echo stops
                 // there.
-                e.SettingChanged += (s, a) => WriteUi(e, k);
+                entry.SettingChanged += (s, a) => WriteUi(entry, key);
             }
         }
         private static (ConfigEntry<bool> entry, string key)[] pairs;
@@ -114,17 +112,16 @@ namespace BelveRix
                     // Any value other than "PathOfValheiman", including an unknown one, means ours
                     // runs.
                     own.Value = e.GetSerializedValue() == "PathOfValheiman";
-                    var own_ = own;
                     // The event is on Runeheim UI's whole config file, so the handler filters for
                     // this one entry.
                     e.ConfigFile.SettingChanged += (s, a) =>
                     {
-                        if (a.ChangedSetting == (object)e)
+                        if (a.ChangedSetting == e)
                         {
                             bool v = e.GetSerializedValue() == "PathOfValheiman";
                             // Writing only on a real difference is what ends the two-way echo with
                             // WriteUi.
-                            if (own_.Value != v) own_.Value = v;
+                            if (own.Value != v) own.Value = v;
                         }
                     };
                 }
@@ -166,11 +163,11 @@ namespace BelveRix
             (int frame, bool value) last;
             // Answers are reused within one frame and asked again on the next.
             if (cache.TryGetValue(key, out last) && last.frame == frame) return last.value;
-            bool v2 = false;
-            try { foreach (string s in stats) if (has(s)) { v2 = true; break; } }
-            catch (Exception e) { RhSafe.Swallowed(e); v2 = true; }
-            cache[key] = (frame, v2);
-            return v2;
+            bool unlocked = false;
+            try { foreach (string s in stats) if (has(s)) { unlocked = true; break; } }
+            catch (Exception e) { RhSafe.Swallowed(e); unlocked = true; }
+            cache[key] = (frame, unlocked);
+            return unlocked;
         }
         private static readonly Dictionary<string, (int frame, bool value)> cache = new Dictionary<string, (int, bool)>();
     }

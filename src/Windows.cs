@@ -73,9 +73,8 @@ namespace BelveRix
         private RectTransform Panel(RectTransform host, float h)
         {
             host.sizeDelta = new Vector2(W, h);
-            var wp = GUIManager.Instance.CreateWoodpanel(host, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
+            return GUIManager.Instance.CreateWoodpanel(host, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
                 Vector2.zero, W, h).GetComponent<RectTransform>();
-            return wp;
         }
 
         private void Build(RectTransform host)
