@@ -36,8 +36,8 @@ namespace BelveRix
             bool fresh = !File.Exists(Config.ConfigFilePath);
             Qol.Init(Config);
             Logistics.Init(Config);
-        PovHandover.Init(Config);
-        Placement.Init(Config);
+            PovHandover.Init(Config);
+            Placement.Init(Config);
             LootRule.Init(Config);
             SmokePass.Init(Config);
             Discoveries.Init(Config);
