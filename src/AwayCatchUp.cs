@@ -561,8 +561,8 @@ public static class AwayCatchUp
         CsSetFuel.Invoke(cs, new object[] { Mathf.Clamp(avail - stretch / cs.m_secPerFuel, 0f,
             cs.m_maxFuel) });
 
-        var STATUS_EMPTY = Enum.ToObject(CsStatus, 0);
-        var STATUS_COOKING = Enum.ToObject(CsStatus, 1);
+        var statusEmpty = Enum.ToObject(CsStatus, 0);
+        var statusCooking = Enum.ToObject(CsStatus, 1);
 
         var totalDone = 0;
         for (int i = 0; i < cs.m_slots.Length; i++)
@@ -573,7 +573,7 @@ public static class AwayCatchUp
             CsGetSlot.Invoke(cs, gsArgs);
             var item = (string)gsArgs[1] ?? "";
             var cookTimer = (float)gsArgs[2];
-            var status = gsArgs[3] ?? STATUS_EMPTY;
+            var status = gsArgs[3] ?? statusEmpty;
             var allowBurnt = (bool)gsArgs[4];
 
             // Each slot spends the same fuelled time on its own; fuel was charged once for all
@@ -606,12 +606,12 @@ public static class AwayCatchUp
 
                     item = filled;
                     cookTimer = 0f;
-                    status = STATUS_EMPTY;
+                    status = statusEmpty;
                 }
 
                 // A non-empty status marks an item that is already done, which is what the code
                 // below sets when a product cannot be placed.
-                if (!status.Equals(STATUS_EMPTY))
+                if (!status.Equals(statusEmpty))
                 {
                     // A finished item already on the slot goes to a chest first.
                     if (!outs.Contains(item) || Put(item, 1, pos, range, linksOut) != 1)
@@ -621,7 +621,7 @@ public static class AwayCatchUp
 
                     item = "";
                     cookTimer = 0f;
-                    status = STATUS_EMPTY;
+                    status = statusEmpty;
                     totalDone++;
                     continue;
                 }
@@ -654,7 +654,7 @@ public static class AwayCatchUp
                     // slot's loop.
                     item = conv.m_to.name;
                     cookTimer = conv.m_cookTime;
-                    status = STATUS_COOKING;
+                    status = statusCooking;
                     break;
                 }
             }

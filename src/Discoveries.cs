@@ -361,7 +361,7 @@ namespace BelveRix
         [HarmonyPatch(typeof(MineRock), "Damage")] static class HitRock { static void Postfix(MineRock __instance, HitData hit) { Hit(__instance, hit); } }
         [HarmonyPatch(typeof(Destructible), "Damage")] static class HitDestructible { static void Postfix(Destructible __instance, HitData hit) { Hit(__instance, hit); } }
 
-        static void Hit(UnityEngine.Component rock, HitData hit)
+        static void Hit(Component rock, HitData hit)
         {
             try
             {

@@ -116,11 +116,11 @@ namespace BelveRix
                         Vector2 c = p - new Vector2(0f, -0.1f);
                         float round = c.magnitude - 0.24f;
                         Vector2[] tail = { new Vector2(-0.2f, 0.02f), new Vector2(0f, 0.4f), new Vector2(0.2f, 0.02f) };
-                        float tail2 = DistPoly(p, tail);
+                        float tailDist = DistPoly(p, tail);
                         bool body = round < 0f || Inside(p, tail);
                         // Abs turns the circle's signed distance into distance to its rim, so the
                         // rim is outlined like the tail.
-                        return (Mathf.Min(Mathf.Abs(round), tail2), body ? 1f : 0f, new Color(0.02f, 0.02f, 0.03f, 1));
+                        return (Mathf.Min(Mathf.Abs(round), tailDist), body ? 1f : 0f, new Color(0.02f, 0.02f, 0.03f, 1));
                     };
                     break;
                 // Any kind not named above lands here and is filled with the tint.
@@ -136,7 +136,7 @@ namespace BelveRix
                     break;
             }
 
-            Color[] px2 = new Color[px * px];
+            Color[] pixels = new Color[px * px];
             for (int y = 0; y < px; y++)
             {
                 for (int x = 0; x < px; x++)
@@ -157,14 +157,14 @@ namespace BelveRix
                     // Gold is composited over the glyph. Colours are divided by a to undo the
                     // weighting, and a of zero gives a transparent pixel instead of a division.
                     float a = tileA + glyphOver * (1f - tileA);
-                    px2[y * px + x] = a <= 0f ? new Color(0, 0, 0, 0)
+                    pixels[y * px + x] = a <= 0f ? new Color(0, 0, 0, 0)
                         : new Color((gold.r * tileA + glyph.r * glyphOver * (1f - tileA)) / a,
                                     (gold.g * tileA + glyph.g * glyphOver * (1f - tileA)) / a,
                                     (gold.b * tileA + glyph.b * glyphOver * (1f - tileA)) / a, a);
                 }
             }
             Texture2D tex = new Texture2D(px, px, TextureFormat.RGBA32, false) { name = "rhqol_" + key, wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
-            tex.SetPixels(px2);
+            tex.SetPixels(pixels);
             // No mipmaps. The CPU copy is released, so the texture cannot be read or rewritten
             // afterwards.
             tex.Apply(false, true);

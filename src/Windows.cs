@@ -16,7 +16,7 @@ namespace BelveRix
     public class MachineWindow : MonoBehaviour
     {
         private static MachineWindow instance;
-        private UnityEngine.MonoBehaviour machine;
+        private MonoBehaviour machine;
 
         private const float W = 760f;
         private const float RowH = 40f;
@@ -29,7 +29,7 @@ namespace BelveRix
 
         public static bool IsOpen => instance != null;
 
-        public static void Open(UnityEngine.MonoBehaviour m, bool advanced = false)
+        public static void Open(MonoBehaviour m, bool advanced = false)
         {
             // Only one window exists at a time. Switching between the basic and advanced views
             // rebuilds through here.
@@ -94,28 +94,28 @@ namespace BelveRix
             Label(win, "Ticked items are moved automatically every few seconds.", 15, new Vector2(0, y), Muted, TextAnchor.MiddleCenter, width: W - 100f);
             y -= 48f;
 
-            float colTx = -330f;
+            float colTake = -330f;
             float colPut = 20f;
 
-            Label(win, "TAKE FROM CHESTS", 16, new Vector2(colTx + ColW / 2f, y), GUIManager.Instance.ValheimOrange, TextAnchor.MiddleLeft, width: ColW);
+            Label(win, "TAKE FROM CHESTS", 16, new Vector2(colTake + ColW / 2f, y), GUIManager.Instance.ValheimOrange, TextAnchor.MiddleLeft, width: ColW);
             Label(win, "PUT INTO CHESTS", 16, new Vector2(colPut + ColW / 2f, y), GUIManager.Instance.ValheimOrange, TextAnchor.MiddleLeft, width: ColW);
             y -= RowH;
             float top = y;
 
             if (inputs.Count == 0)
-                Label(win, "Nothing goes in by hand.", 15, new Vector2(colTx + ColW / 2f, y), Muted, TextAnchor.MiddleLeft, width: ColW);
-            foreach (var d in inputs) { ItemRow(win, d, true, colTx, y); y -= RowH; }
+                Label(win, "Nothing goes in by hand.", 15, new Vector2(colTake + ColW / 2f, y), Muted, TextAnchor.MiddleLeft, width: ColW);
+            foreach (var d in inputs) { ItemRow(win, d, true, colTake, y); y -= RowH; }
             // Outputs start level with the first input row, in the second column.
             y = top;
             foreach (var d in outputs) { ItemRow(win, d, false, colPut, y); y -= RowH; }
 
             // Places the range row below whichever column is longer.
             y = top - rows * RowH - 16f;
-            Label(win, "Chest range", 17, new Vector2(colTx + 100f, y), Color.white, TextAnchor.MiddleLeft, width: 200f);
+            Label(win, "Chest range", 17, new Vector2(colTake + 100f, y), Color.white, TextAnchor.MiddleLeft, width: 200f);
             // Declared before assignment so the click handler can capture it and relabel the
             // button. The handler can only run after the assignment.
             Button rangeBtn = null;
-            rangeBtn = Btn(win, RangeText(), new Vector2(colTx + StoreX, y), 170f, 34f, () =>
+            rangeBtn = Btn(win, RangeText(), new Vector2(colTake + StoreX, y), 170f, 34f, () =>
             {
                 float r = Machines.GetRange(machine);
                 // Steps to the first preset above the current range, with 0.1 m slack for float
